@@ -372,9 +372,11 @@ namespace InventorToCADLib
                 // showing one, and exporting the whole document. The SAT file therefore holds only
                 // that occurrence.
                 m_SATNames = new Hashtable();
+                bool[] WasVisible = new bool[Occ.Count + 1];
 
                 for (int i = 1; i <= Occ.Count; i++)
                 {
+                    WasVisible[i] = Occ[i].Visible;
                     Occ[i].Visible = false;
                 }
                 for (int i = 1; i <= Occ.Count; i++)
@@ -389,11 +391,10 @@ namespace InventorToCADLib
                         Occ[i].Visible = false;
                     }
                 }
-                // The final loop makes every top-level occurrence visible, including ones that
-                // were hidden before.
+                // The final loop gives every top-level occurrence back the visibility it had.
                 for (int i = 1; i <= Occ.Count; i++)
                 {
-                    Occ[i].Visible = true;
+                    Occ[i].Visible = WasVisible[i];
                 }
             }
 
