@@ -58,8 +58,14 @@ public class PublicationTests : IDisposable
             }
         };
         timer.Start();
-        Program.Press(app, kind);
-        timer.Stop();
+        try
+        {
+            Program.Press(app, kind);
+        }
+        finally
+        {
+            timer.Dispose();
+        }
     }
 
     private List<string[]> Rows(string file)
