@@ -457,8 +457,6 @@ namespace Inventor
 
     public class ButtonDefinition
     {
-        public string DisplayName, InternalName;
-
         public event ButtonDefinitionSink_OnExecuteEventHandler OnExecute;
 
         /// <summary>
@@ -471,13 +469,11 @@ namespace Inventor
         }
     }
 
-    public class ControlDefinitions : List<ButtonDefinition>
+    public class ControlDefinitions
     {
         public ButtonDefinition AddButtonDefinition(string DisplayName, string InternalName, CommandTypesEnum Classification, string ClientId, string DescriptionText, string ToolTipText)
         {
-            ButtonDefinition button = new ButtonDefinition { DisplayName = DisplayName, InternalName = InternalName };
-            Add(button);
-            return button;
+            return new ButtonDefinition();
         }
     }
 
