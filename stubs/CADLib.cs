@@ -132,13 +132,17 @@ namespace CSAppServices
             return line > 0 ? line : -1;
         }
 
+        /// <summary>
+        /// Every id goes through here, so objects.txt is read only for a folder's first id.
+        /// </summary>
         internal static int NextId(string folder)
         {
-            string objects = Path.Combine(folder, "objects.txt");
-            int last = File.Exists(objects) ? File.ReadAllLines(objects).Select(l => int.Parse(l.Split('\t')[0])).DefaultIfEmpty(0).Max() : 0;
-            int issued;
-            if (lastIds.TryGetValue(folder, out issued))
-                last = Math.Max(last, issued);
+            int last;
+            if (!lastIds.TryGetValue(folder, out last))
+            {
+                string objects = Path.Combine(folder, "objects.txt");
+                last = File.Exists(objects) ? File.ReadAllLines(objects).Select(l => int.Parse(l.Split('\t')[0])).DefaultIfEmpty(0).Max() : 0;
+            }
             lastIds[folder] = last + 1;
             return last + 1;
         }
