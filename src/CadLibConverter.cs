@@ -613,10 +613,10 @@ namespace InventorToCADLib
             {
                 try
                 {
-                    // Only mass is converted with m_MassMul. Volume and area are passed through
-                    // unscaled. Any failure to read a property stores "0" instead of aborting the
-                    // element.
-                    Element.AddParameter("Масса, кг", (asmDef.MassProperties.Mass * m_MassMul).ToString(), "Масса, кг");
+                    // Mass, volume and area are stored as the API gives them, in kg, cubic cm and
+                    // square cm whatever the document's units. Any failure to read a property
+                    // stores "0" instead of aborting the element.
+                    Element.AddParameter("Масса, кг", asmDef.MassProperties.Mass.ToString(), "Масса, кг");
                 }
                 catch (Exception)
                 {
@@ -645,7 +645,7 @@ namespace InventorToCADLib
             {
                 try
                 {
-                    Element.AddParameter("Масса, кг", (partDef.MassProperties.Mass * m_MassMul).ToString(), "Масса, кг");
+                    Element.AddParameter("Масса, кг", partDef.MassProperties.Mass.ToString(), "Масса, кг");
                 }
                 catch (Exception)
                 {
@@ -1003,30 +1003,30 @@ namespace InventorToCADLib
                         // arrays are flat x,y,z triples, so index n starts at offset (n-1)*3. For
                         // example, index 4 reads elements 9, 10 and 11.
                         int i = (TriangleIndices[vertex * 3] - 1) * 3;
-                        // Coordinates are multiplied by 10 and divided by m_LenghtMul. For
-                        // example, a raw 2.5 becomes 25 when m_LenghtMul is 1 (mm document) and
-                        // stays 2.5 when it is 10 (cm document).
-                        P1.x = (float)VertexCoords[i] * 10 / m_LenghtMul;
+                        // Facets are in the API's centimetres whatever the document's units, so
+                        // coordinates are multiplied by 10 to give millimetres. For example, a
+                        // raw 2.5 becomes 25.
+                        P1.x = (float)VertexCoords[i] * 10;
                         N1.x = (float)Normals[i];
-                        P1.y = (float)VertexCoords[i + 1] * 10 / m_LenghtMul;
+                        P1.y = (float)VertexCoords[i + 1] * 10;
                         N1.y = (float)Normals[i + 1];
-                        P1.z = (float)VertexCoords[i + 2] * 10 / m_LenghtMul;
+                        P1.z = (float)VertexCoords[i + 2] * 10;
                         N1.z = (float)Normals[i + 2];
 
                         i = (TriangleIndices[vertex * 3 + 1] - 1) * 3;
-                        P2.x = (float)VertexCoords[i] * 10 / m_LenghtMul;
+                        P2.x = (float)VertexCoords[i] * 10;
                         N2.x = (float)Normals[i];
-                        P2.y = (float)VertexCoords[i + 1] * 10 / m_LenghtMul;
+                        P2.y = (float)VertexCoords[i + 1] * 10;
                         N2.y = (float)Normals[i + 1];
-                        P2.z = (float)VertexCoords[i + 2] * 10 / m_LenghtMul;
+                        P2.z = (float)VertexCoords[i + 2] * 10;
                         N2.z = (float)Normals[i + 2];
 
                         i = (TriangleIndices[vertex * 3 + 2] - 1) * 3;
-                        P3.x = (float)VertexCoords[i] * 10 / m_LenghtMul;
+                        P3.x = (float)VertexCoords[i] * 10;
                         N3.x = (float)Normals[i];
-                        P3.y = (float)VertexCoords[i + 1] * 10 / m_LenghtMul;
+                        P3.y = (float)VertexCoords[i + 1] * 10;
                         N3.y = (float)Normals[i + 1];
-                        P3.z = (float)VertexCoords[i + 2] * 10 / m_LenghtMul;
+                        P3.z = (float)VertexCoords[i + 2] * 10;
                         N3.z = (float)Normals[i + 2];
 
                         // Vertices are added as P3, P2, P1, so each triangle's winding is reversed
@@ -1110,29 +1110,29 @@ namespace InventorToCADLib
                     // 1-based triangle index into flat xyz triples. For example, index 1 gives
                     // offset 0.
                     int i = (TriangleIndices[vertex * 3] - 1) * 3;
-                    // Scaled by 10 / m_LenghtMul, the same as in the colourless path, so both
-                    // paths give the same geometry.
-                    P1.x = (float)VertexCoords[i] * 10 / m_LenghtMul;
+                    // Scaled by 10 from centimetres to millimetres, the same as in the
+                    // colourless path, so both paths give the same geometry.
+                    P1.x = (float)VertexCoords[i] * 10;
                     N1.x = (float)Normals[i];
-                    P1.y = (float)VertexCoords[i + 1] * 10 / m_LenghtMul;
+                    P1.y = (float)VertexCoords[i + 1] * 10;
                     N1.y = (float)Normals[i + 1];
-                    P1.z = (float)VertexCoords[i + 2] * 10 / m_LenghtMul;
+                    P1.z = (float)VertexCoords[i + 2] * 10;
                     N1.z = (float)Normals[i + 2];
 
                     i = (TriangleIndices[vertex * 3 + 1] - 1) * 3;
-                    P2.x = (float)VertexCoords[i] * 10 / m_LenghtMul;
+                    P2.x = (float)VertexCoords[i] * 10;
                     N2.x = (float)Normals[i];
-                    P2.y = (float)VertexCoords[i + 1] * 10 / m_LenghtMul;
+                    P2.y = (float)VertexCoords[i + 1] * 10;
                     N2.y = (float)Normals[i + 1];
-                    P2.z = (float)VertexCoords[i + 2] * 10 / m_LenghtMul;
+                    P2.z = (float)VertexCoords[i + 2] * 10;
                     N2.z = (float)Normals[i + 2];
 
                     i = (TriangleIndices[vertex * 3 + 2] - 1) * 3;
-                    P3.x = (float)VertexCoords[i] * 10 / m_LenghtMul;
+                    P3.x = (float)VertexCoords[i] * 10;
                     N3.x = (float)Normals[i];
-                    P3.y = (float)VertexCoords[i + 1] * 10 / m_LenghtMul;
+                    P3.y = (float)VertexCoords[i + 1] * 10;
                     N3.y = (float)Normals[i + 1];
-                    P3.z = (float)VertexCoords[i + 2] * 10 / m_LenghtMul;
+                    P3.z = (float)VertexCoords[i + 2] * 10;
                     N3.z = (float)Normals[i + 2];
 
                     // Reversed order P3, P2, P1, matching the colourless path.

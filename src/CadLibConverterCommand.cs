@@ -126,7 +126,7 @@ namespace InventorToCADLib
             if (PublicationMode == PublicationMode.PartAsObject || PublicationMode == PublicationMode.SelectedElements)
             {
                 Inventor.Vector translation = part.Transformation.Translation;
-                ptBase = new CSVectorD3(translation.X * 10 / m_LenghtMul, translation.Y * 10 / m_LenghtMul, translation.Z * 10 / m_LenghtMul);
+                ptBase = new CSVectorD3(translation.X * 10, translation.Y * 10, translation.Z * 10);
             }
             PublishCSMesh(mesh, ptBase, idSysStatus);
         }

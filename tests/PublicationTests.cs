@@ -175,7 +175,7 @@ public class PublicationTests : IDisposable
     }
 
     [Fact]
-    public void UnitsOfTheDocumentScaleLengthAndMass()
+    public void FacetsAndMassAreReadInCentimetresAndKilogramsWhateverTheDocumentUnits()
     {
         Inventor.Application app = Model();
         UnitsOfMeasure units = app.Documents.Single(d => d.DisplayName == "Box.ipt").UnitsOfMeasure;
@@ -183,8 +183,8 @@ public class PublicationTests : IDisposable
         units.MassUnits = UnitsTypeEnum.kGramMassUnits;
         Publish(app, "part", PublicationMode.ModelAsObject);
 
-        Assert.Equal(0.001, double.Parse(Parameter("Box.ipt", "Масса, кг")), 6);
-        Assert.Contains("2 2 2", Graphics("Box.ipt").Skip(1).SelectMany(l => l.Split('\t')));
+        Assert.Equal("1", Parameter("Box.ipt", "Масса, кг"));
+        Assert.Contains("20 20 20", Graphics("Box.ipt").Skip(1).SelectMany(l => l.Split('\t')));
         Assert.False(File.Exists(Path.Combine(Db, "graphics", Id("Box.ipt") + ".sat")));
     }
 
