@@ -1048,11 +1048,12 @@ namespace InventorToCADLib
             if (!surfaceBody.Visible)
                 return;
 
-            // The colour state is static and shared, so it is reset at the start of each body to
-            // compare against black.
+            // The colour state is static and shared, so it is reset at the start of each body,
+            // and the body's first face always sets its material, black included.
             colR = 0;
             colG = 0;
             colB = 0;
+            material = null;
 
             IEnumerator EnumFaces = null, EnumFaceColors = null;
 
@@ -1076,10 +1077,10 @@ namespace InventorToCADLib
                 int TessCount;
                 double[] tessTolerance = new double[1];
 
-                // A new material is made only when the colour differs from the previous face. Runs
-                // of same-coloured faces share one material, so the lookup at the end of the
-                // triangle loop finds it.
-                if ((colR != color.Red) || (colG != color.Green) || (colB != color.Blue))
+                // A new material is made for the body's first face and when the colour differs
+                // from the previous face. Runs of same-coloured faces share one material, so the
+                // lookup at the end of the triangle loop finds it.
+                if ((material == null) || (colR != color.Red) || (colG != color.Green) || (colB != color.Blue))
                 {
                     colR = color.Red;
                     colG = color.Green;

@@ -107,14 +107,17 @@ public class PublicationTests : IDisposable
     [Fact]
     public void ModelAsObjectPublishesOneElementOfAllVisibleParts()
     {
-        Publish(Model(), "assembly", PublicationMode.ModelAsObject, sat: true);
+        Inventor.Application app = Model();
+        // A black first face, after Box's last face in blue.
+        ((PartDocument)app.Documents.Single(d => d.DisplayName == "Plate.ipt")).ComponentDefinition.SurfaceBodies[0].GetFaceColors()[0] = new Color(0, 0, 0);
+        Publish(app, "assembly", PublicationMode.ModelAsObject, sat: true);
 
         Assert.Equal(new[] { "Assembly.iam|Inventor Assembly" }, Elements());
         string[] graphics = Graphics("Assembly.iam");
         Assert.Equal("0 0 0", graphics[0]);
         Assert.Equal(36, graphics.Length - 1);
         // Face colours, and the grey of the part without colours.
-        Assert.Equal(new[] { "0 0 255", "0 160 0", "130 130 130", "255 0 0" }, graphics.Skip(1).Select(l => l.Split('\t')[3]).Distinct().OrderBy(c => c));
+        Assert.Equal(new[] { "0 0 0", "0 0 255", "0 160 0", "130 130 130", "255 0 0" }, graphics.Skip(1).Select(l => l.Split('\t')[3]).Distinct().OrderBy(c => c));
         Assert.Equal("7", Parameter("Assembly.iam", "Масса, кг"));
         Assert.Equal(3, Sat("Assembly.iam").Split('\n').Count(l => l.StartsWith("body")));
     }
