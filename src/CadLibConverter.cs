@@ -231,8 +231,8 @@ namespace InventorToCADLib
 
         /// <summary>
         /// Picks a rotation from the camera's up vector and sets the unit multipliers. 0.71 is
-        /// about cos 45°, so the axis closest to "up" decides. 1.57 and 3.14 are about 90° and 180°
-        /// in radians. Later checks override earlier ones when more than one matches.
+        /// about cos 45°, so the axis closest to "up" decides. The turns are 90° and 180°. Later
+        /// checks override earlier ones when more than one matches.
         /// </summary>
         private void GetRotMatrixAndUnits(Inventor.Document Doc)
         {
@@ -245,8 +245,8 @@ namespace InventorToCADLib
                 Inventor.Vector Vec = m_inventorApplication.TransientGeometry.CreateVector(1, 0, 0);
                 Inventor.Point Point = m_inventorApplication.TransientGeometry.CreatePoint(0, 0, 0);
 
-                m_RotMatrix.SetToRotation(1.57, Vec, Point);
-                m_BackRotMatrix.SetToRotation(-1.57, Vec, Point);
+                m_RotMatrix.SetToRotation(Math.PI / 2, Vec, Point);
+                m_BackRotMatrix.SetToRotation(-Math.PI / 2, Vec, Point);
             }
 
             if ((m_inventorApplication.ActiveView.Camera.UpVector.X >= .71) ||
@@ -258,8 +258,8 @@ namespace InventorToCADLib
                 Inventor.Vector Vec = m_inventorApplication.TransientGeometry.CreateVector(0, 1, 0);
                 Inventor.Point Point = m_inventorApplication.TransientGeometry.CreatePoint(0, 0, 0);
 
-                m_RotMatrix.SetToRotation(1.57, Vec, Point);
-                m_BackRotMatrix.SetToRotation(-1.57, Vec, Point);
+                m_RotMatrix.SetToRotation(Math.PI / 2, Vec, Point);
+                m_BackRotMatrix.SetToRotation(-Math.PI / 2, Vec, Point);
             }
 
             // Only a downward Z gives the 180° turn. An upward Z leaves the matrices as they were.
@@ -271,8 +271,8 @@ namespace InventorToCADLib
                 Inventor.Vector Vec = m_inventorApplication.TransientGeometry.CreateVector(0, 1, 0);
                 Inventor.Point Point = m_inventorApplication.TransientGeometry.CreatePoint(0, 0, 0);
 
-                m_RotMatrix.SetToRotation(3.14, Vec, Point);
-                m_BackRotMatrix.SetToRotation(-3.14, Vec, Point);
+                m_RotMatrix.SetToRotation(Math.PI, Vec, Point);
+                m_BackRotMatrix.SetToRotation(-Math.PI, Vec, Point);
             }
 
             //Вычисление множителей для преобразования единиц измерения массы и длины в СПДС (мм, кг)
@@ -698,8 +698,8 @@ namespace InventorToCADLib
                 {
                     IEnumerator EnumSB = Occ.SurfaceBodies.GetEnumerator();
 
-                    EnumOccs.Reset();
-                    while (EnumOccs.MoveNext())
+                    EnumSB.Reset();
+                    while (EnumSB.MoveNext())
                         ObjCounter = ObjCounter + 1;
                 }
                 if (Occ.DefinitionDocumentType == DocumentTypeEnum.kAssemblyDocumentObject)
@@ -1216,14 +1216,15 @@ namespace InventorToCADLib
             // Closes both connections, so no publishing can follow.
             Disconnect();
             ProgrForm.Hide();
+            ProgrForm.Dispose();
 
 
 
         }
 
         /// <summary>
-        /// Applies RotMatr recursively to every part occurrence. It replaces each part's
-        /// transformation rather than combining with it.
+        /// Applies RotMatr recursively to every part occurrence, after each part's own
+        /// transformation, so the parts keep their places relative to each other.
         /// </summary>
         private void RotateAssm(Inventor.ComponentOccurrence Occ, Inventor.Matrix RotMatr)
         {
@@ -1233,7 +1234,11 @@ namespace InventorToCADLib
                     RotateAssm(Occ.Definition.Occurrences[i], RotMatr);
             }
             if (Occ.DefinitionDocumentType == DocumentTypeEnum.kPartDocumentObject)
-                Occ.Transformation = RotMatr;
+            {
+                Inventor.Matrix Matr = Occ.Transformation;
+                Matr.TransformBy(RotMatr);
+                Occ.Transformation = Matr;
+            }
         }
     }
 }

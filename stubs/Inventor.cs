@@ -67,6 +67,14 @@ namespace Inventor
             m[0, 3] = Translation.X; m[1, 3] = Translation.Y; m[2, 3] = Translation.Z;
         }
 
+        /// <summary>
+        /// This transform followed by Matrix.
+        /// </summary>
+        public void TransformBy(Matrix Matrix)
+        {
+            m = Matrix.Times(this).m;
+        }
+
         public Vector Translation
         {
             get { return new Vector { X = m[0, 3], Y = m[1, 3], Z = m[2, 3] }; }
