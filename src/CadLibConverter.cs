@@ -35,7 +35,7 @@ namespace InventorToCADLib
             private bool m_IsSATPublish = false;
             private int m_UserId = -1; //идентификатор пользователя, под именем которого опубликовывал сборку
             private int m_CurElId = 1; //переменная для того, чтобы все элементы имели уникальные идентификаторы
-            private float m_LenghtMul = 1; //множитель для пересчета длины в мм
+            private float m_LengthMul = 1; //множитель для пересчета длины в мм
             private float m_MassMul = 1;	//множитель для пересчета единиц измерения массы в кг
             private CSMesh m_Mesh = null;
             private int m_PartsNumber = 0;
@@ -54,7 +54,7 @@ namespace InventorToCADLib
 
         #region Constants
 
-            private const string LOW_DEATAILED_MESH_ACIS_SAT_STR = "ACIS_ZIP";
+            private const string LOW_DETAILED_MESH_ACIS_SAT_STR = "ACIS_ZIP";
 
         #endregion // Constants
 
@@ -149,7 +149,7 @@ namespace InventorToCADLib
 
             m_publisher.BeginPublication(FileArr.Length);
 
-            PublishDrectory(DocumentOwnerId, path);
+            PublishDirectory(DocumentOwnerId, path);
             m_publisher.CommitPublication();
             m_ProgressForm.progressBar1.PerformStep();
             m_ProgressForm.BringToFront();
@@ -162,7 +162,7 @@ namespace InventorToCADLib
         /// Publishes the files in Directory under idObject, then recurses into each subfolder as a
         /// new child record.
         /// </summary>
-        private void PublishDrectory(int idObject, string Directory)
+        private void PublishDirectory(int idObject, string Directory)
         {
             string[] FileArr = System.IO.Directory.GetFiles(Directory, "*.*", System.IO.SearchOption.TopDirectoryOnly);
             string FilePath;
@@ -186,7 +186,7 @@ namespace InventorToCADLib
                 // under "C:\a" gives "b".
                 objName = DirecArr[j].Substring(Directory.Length + 1);
                 int id = m_DB.CreateObjectRecord(objName,1, idObject, 1, 1, m_DB.CurrentUser);
-                PublishDrectory(id, DirecArr[j]);
+                PublishDirectory(id, DirecArr[j]);
             }
 
         }
@@ -279,30 +279,30 @@ namespace InventorToCADLib
             UnitsOfMeasure uom = Doc.UnitsOfMeasure;
 
             if (uom.LengthUnits == UnitsTypeEnum.kCentimeterLengthUnits)
-                m_LenghtMul = 10;
+                m_LengthMul = 10;
 
-            // Example: a document in inches gives m_LenghtMul = 25.4. Millimetres and any unlisted
+            // Example: a document in inches gives m_LengthMul = 25.4. Millimetres and any unlisted
             // unit give 1.
             switch (uom.LengthUnits)
             {
                 case UnitsTypeEnum.kCentimeterLengthUnits:
-                    m_LenghtMul = 10;
+                    m_LengthMul = 10;
                     break;
 
                 case UnitsTypeEnum.kMeterLengthUnits:
-                    m_LenghtMul = 1000;
+                    m_LengthMul = 1000;
                     break;
 
                 case UnitsTypeEnum.kFootLengthUnits:
-                    m_LenghtMul = 304.8F;
+                    m_LengthMul = 304.8F;
                     break;
 
                 case UnitsTypeEnum.kInchLengthUnits:
-                    m_LenghtMul = 25.4F;
+                    m_LengthMul = 25.4F;
                     break;
 
                 default:
-                    m_LenghtMul = 1;
+                    m_LengthMul = 1;
                     break;
             }
 
@@ -686,9 +686,9 @@ namespace InventorToCADLib
             m_publisher.PublishGraphics(ListMesh, ListTransfVector, ObjectId, -1, null, m_SATData);
         }
 
-        private void CountSurfaceBodies(ComponentOccurrences Occurences, ref int ObjCounter)
+        private void CountSurfaceBodies(ComponentOccurrences Occurrences, ref int ObjCounter)
         {
-            IEnumerator EnumOccs = Occurences.GetEnumerator();
+            IEnumerator EnumOccs = Occurrences.GetEnumerator();
             EnumOccs.Reset();
 
             while (EnumOccs.MoveNext())
@@ -711,9 +711,9 @@ namespace InventorToCADLib
         /// Counts visible, unsuppressed parts recursively into ObjCounter, adding to its current
         /// value.
         /// </summary>
-        private void CountParts(ComponentOccurrences Occurences, ref int ObjCounter)
+        private void CountParts(ComponentOccurrences Occurrences, ref int ObjCounter)
         {
-            IEnumerator EnumOccs = Occurences.GetEnumerator();
+            IEnumerator EnumOccs = Occurrences.GetEnumerator();
             EnumOccs.Reset();
 
             while (EnumOccs.MoveNext())
@@ -783,7 +783,7 @@ namespace InventorToCADLib
                             // The SAT bytes are prefixed with the marker "ACIS_ZIP" encoded as
                             // UTF-16 little-endian: 8 characters, so 16 bytes before the file
                             // contents.
-                            byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes((LOW_DEATAILED_MESH_ACIS_SAT_STR.ToArray()));
+                            byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes((LOW_DETAILED_MESH_ACIS_SAT_STR.ToArray()));
                             m_SATData.Write(Typebytes, 0, Typebytes.Length);
 
                             srcFile.CopyTo(m_SATData);
@@ -930,7 +930,7 @@ namespace InventorToCADLib
                 System.IO.FileStream srcFile = new System.IO.FileStream(m_inventorApplication.FileOptions.UndoPath + "temp\\" + "TEST.SAT", System.IO.FileMode.Open);
                 m_SATData = new System.IO.MemoryStream();
 
-                byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes((LOW_DEATAILED_MESH_ACIS_SAT_STR.ToArray()));
+                byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes((LOW_DETAILED_MESH_ACIS_SAT_STR.ToArray()));
                 m_SATData.Write(Typebytes, 0, Typebytes.Length);
 
                 srcFile.CopyTo(m_SATData);
@@ -956,7 +956,7 @@ namespace InventorToCADLib
 
         private static CSMaterial material = null;
 
-        private void SBToSCMeshWithoutColors(Inventor.SurfaceBody surfaceBody, CSMesh mesh)
+        private void SBToCSMeshWithoutColors(Inventor.SurfaceBody surfaceBody, CSMesh mesh)
         {
             if (!surfaceBody.Visible)
                 return;
@@ -1090,7 +1090,7 @@ namespace InventorToCADLib
                 }
 
                 // Same choice between the proxy face and its native face as in
-                // SBToSCMeshWithoutColors; keep the two conditions identical.
+                // SBToCSMeshWithoutColors; keep the two conditions identical.
                 if (!(OneFaceProxy != null && m_PubOptsForm.PublicationMode != PublicationMode.AssemblyAsObject) || m_PubOptsForm.PublicationMode == PublicationMode.ModelAsObject)
                 {
                     // Reads the existing facets at the last stored tolerance; nothing is
@@ -1164,7 +1164,7 @@ namespace InventorToCADLib
             catch (Exception)
             {
                 // Fallback when face colours cannot be read.
-                SBToSCMeshWithoutColors(surfaceBody, mesh);
+                SBToCSMeshWithoutColors(surfaceBody, mesh);
             }
 
 
@@ -1174,7 +1174,7 @@ namespace InventorToCADLib
         /// Exports sheets to DWG in the temp folder, publishes every file found there, then deletes
         /// them and the folder and disconnects. This must be the last publishing call.
         /// </summary>
-        private void PublishDrawings(Inventor.Document doc, int DocOwnerdId)
+        private void PublishDrawings(Inventor.Document doc, int DocOwnerId)
         {
             System.IO.Directory.CreateDirectory(m_inventorApplication.FileOptions.UndoPath + "temp");
 
@@ -1197,7 +1197,7 @@ namespace InventorToCADLib
 
             for (int i = 0; i < strarray.Length; i++)
             {
-                m_publisher.PublishFile(DocOwnerdId, strarray[i], CADSystem.Inventor);
+                m_publisher.PublishFile(DocOwnerId, strarray[i], CADSystem.Inventor);
                 ProgrForm.progressBar1.PerformStep();
                 ProgrForm.BringToFront();
             }
