@@ -165,12 +165,12 @@ namespace InventorToCADLib
         private void PublishDirectory(int idObject, string Directory)
         {
             string[] FileArr = System.IO.Directory.GetFiles(Directory, "*.*", System.IO.SearchOption.TopDirectoryOnly);
-            string FilePath;
+            string FileExt;
             for (int i = 0; i < FileArr.Length; i++)
             {
-                FilePath = System.IO.Path.GetExtension(FileArr[i]);
+                FileExt = System.IO.Path.GetExtension(FileArr[i]);
                 // Lock files are skipped. The comparison is case-sensitive.
-                if (FilePath == ".lck")
+                if (FileExt == ".lck")
                     continue;
 
                 m_publisher.PublishFile(idObject, FileArr[i], CADSystem.Inventor);
@@ -795,9 +795,9 @@ namespace InventorToCADLib
                         {
                             // The returned element id is used as the owner of the mesh published
                             // next.
-                            int idSysStatus = PublishElement(Occ.Definition, Occ.Name, "Inventor Assembly", 1);
+                            int ElementId = PublishElement(Occ.Definition, Occ.Name, "Inventor Assembly", 1);
                             CSVectorD3 ptBase = new CSVectorD3(0, 0, 0);
-                            PublishCSMesh(m_Mesh, ptBase, idSysStatus);
+                            PublishCSMesh(m_Mesh, ptBase, ElementId);
                             m_ProgressForm.progressBar1.PerformStep();
                             m_ProgressForm.BringToFront();
                         }
@@ -885,12 +885,12 @@ namespace InventorToCADLib
             if ((!part.Visible))
                 return;
 
-            IEnumerator EnumOccs = part.SurfaceBodies.GetEnumerator();
-            EnumOccs.Reset();
+            IEnumerator EnumSB = part.SurfaceBodies.GetEnumerator();
+            EnumSB.Reset();
 
-            while (EnumOccs.MoveNext())
+            while (EnumSB.MoveNext())
             {
-                Inventor.SurfaceBody sbody = EnumOccs.Current as Inventor.SurfaceBody;
+                Inventor.SurfaceBody sbody = EnumSB.Current as Inventor.SurfaceBody;
 
                 SurfaceBodyToCSMesh(sbody, mesh);
             }
@@ -911,16 +911,16 @@ namespace InventorToCADLib
             // Resets the shared static colour state so a previous document's last colour does not
             // carry over.
             colR = 0; colG = 0; colB = 0; material = null;
-            IEnumerator EnumOccs;
+            IEnumerator EnumSB;
 
             PartComponentDefinition part = partDoc.ComponentDefinition;
 
-            EnumOccs = part.SurfaceBodies.GetEnumerator();
-            EnumOccs.Reset();
+            EnumSB = part.SurfaceBodies.GetEnumerator();
+            EnumSB.Reset();
 
-            while (EnumOccs.MoveNext())
+            while (EnumSB.MoveNext())
             {
-                Inventor.SurfaceBody sbody = EnumOccs.Current as Inventor.SurfaceBody;
+                Inventor.SurfaceBody sbody = EnumSB.Current as Inventor.SurfaceBody;
 
                 SurfaceBodyToCSMesh(sbody, mesh);
             }
@@ -939,12 +939,12 @@ namespace InventorToCADLib
 
             // The progress bar advances twice per part: once for the element and once for the
             // graphics.
-            int idSysStatus = PublishElement(partDoc.ComponentDefinition as ComponentDefinition, partDoc.DisplayName, "Inventor part", 1);
+            int ElementId = PublishElement(partDoc.ComponentDefinition as ComponentDefinition, partDoc.DisplayName, "Inventor part", 1);
             m_ProgressForm.progressBar1.PerformStep();
             m_ProgressForm.BringToFront();
 
             CSVectorD3 ptBase = new CSVectorD3(0, 0, 0);
-            PublishCSMesh(mesh, ptBase, idSysStatus);
+            PublishCSMesh(mesh, ptBase, ElementId);
             m_ProgressForm.progressBar1.PerformStep();
             m_ProgressForm.BringToFront();
         }
@@ -1181,23 +1181,23 @@ namespace InventorToCADLib
             SaveSheetToDWG(doc, m_inventorApplication.FileOptions.UndoPath + "temp\\");
 
             // Every file in temp is published, including any SAT files still present.
-            string[] strarray = Directory.GetFiles(m_inventorApplication.FileOptions.UndoPath + "temp\\");
+            string[] FileArr = Directory.GetFiles(m_inventorApplication.FileOptions.UndoPath + "temp\\");
 
             ProgressForm ProgrForm = new ProgressForm();
             ProgrForm.Text = "Публикация чертежей";
             ProgrForm.progressBar1.Minimum = 0;
             ProgrForm.progressBar1.Step = 1;
             // The extra 3 covers the initial step, the commit step and the cleanup step.
-            ProgrForm.progressBar1.Maximum = strarray.Length + 3;
+            ProgrForm.progressBar1.Maximum = FileArr.Length + 3;
             ProgrForm.Show();
             ProgrForm.progressBar1.PerformStep();
             ProgrForm.BringToFront();
 
             m_publisher.BeginTransaction();
 
-            for (int i = 0; i < strarray.Length; i++)
+            for (int i = 0; i < FileArr.Length; i++)
             {
-                m_publisher.PublishFile(DocOwnerId, strarray[i], CADSystem.Inventor);
+                m_publisher.PublishFile(DocOwnerId, FileArr[i], CADSystem.Inventor);
                 ProgrForm.progressBar1.PerformStep();
                 ProgrForm.BringToFront();
             }
@@ -1206,8 +1206,8 @@ namespace InventorToCADLib
             ProgrForm.progressBar1.PerformStep();
             ProgrForm.BringToFront();
 
-            for (int i = 0; i < strarray.Length; i++)
-                System.IO.File.Delete(strarray[i]);
+            for (int i = 0; i < FileArr.Length; i++)
+                System.IO.File.Delete(FileArr[i]);
 
             // Directory.Delete without recursion requires temp to hold no subfolders.
             Directory.Delete(m_inventorApplication.FileOptions.UndoPath + "temp");

@@ -73,8 +73,8 @@ namespace InventorToCADLib
                     ConvertAssembly(occurrences, m_Mesh);
                     if (m_IsSATPublish)
                         m_SATData = ReadSATData("TEST.SAT");
-                    int idSysStatus = PublishElement(asmDoc.ComponentDefinition, doc.DisplayName, "Inventor Assembly", 1);
-                    PublishCSMesh(m_Mesh, new CSVectorD3(0, 0, 0), idSysStatus);
+                    int ElementId = PublishElement(asmDoc.ComponentDefinition, doc.DisplayName, "Inventor Assembly", 1);
+                    PublishCSMesh(m_Mesh, new CSVectorD3(0, 0, 0), ElementId);
                 }
                 if (m_PubMode == PublicationMode.AssemblyAsObject || m_PubMode == PublicationMode.PartAsObject)
                     ConvertAssembly(occurrences);
@@ -121,14 +121,14 @@ namespace InventorToCADLib
                 m_SATData = ReadSATData((string)m_SATNames[SATName]);
             }
 
-            int idSysStatus = PublishElement(part.Definition, part.Name, "Inventor part", 1);
+            int ElementId = PublishElement(part.Definition, part.Name, "Inventor part", 1);
             CSVectorD3 ptBase = new CSVectorD3(0, 0, 0);
             if (PublicationMode == PublicationMode.PartAsObject || PublicationMode == PublicationMode.SelectedElements)
             {
                 Inventor.Vector translation = part.Transformation.Translation;
                 ptBase = new CSVectorD3(translation.X * 10, translation.Y * 10, translation.Z * 10);
             }
-            PublishCSMesh(mesh, ptBase, idSysStatus);
+            PublishCSMesh(mesh, ptBase, ElementId);
         }
 
         /// <summary>
