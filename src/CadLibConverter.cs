@@ -405,7 +405,7 @@ namespace InventorToCADLib
                 m_ProgressForm.Text = "Подготовка SAT-геометрии";
                 m_ProgressForm.Show();
                 m_SATNames = new Hashtable();
-                #region Comment #_3
+                #region Запись SAT-файлов деталей
 
                 // Hides all parts and records those that were already hidden, so the restore loop
                 // leaves them hidden.
@@ -783,7 +783,7 @@ namespace InventorToCADLib
                             // The SAT bytes are prefixed with the marker "ACIS_ZIP" encoded as
                             // UTF-16 little-endian: 8 characters, so 16 bytes before the file
                             // contents.
-                            byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes((LOW_DETAILED_MESH_ACIS_SAT_STR.ToArray()));
+                            byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes(LOW_DETAILED_MESH_ACIS_SAT_STR);
                             m_SATData.Write(Typebytes, 0, Typebytes.Length);
 
                             srcFile.CopyTo(m_SATData);
@@ -930,7 +930,7 @@ namespace InventorToCADLib
                 System.IO.FileStream srcFile = new System.IO.FileStream(m_inventorApplication.FileOptions.UndoPath + "temp\\" + "TEST.SAT", System.IO.FileMode.Open);
                 m_SATData = new System.IO.MemoryStream();
 
-                byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes((LOW_DETAILED_MESH_ACIS_SAT_STR.ToArray()));
+                byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes(LOW_DETAILED_MESH_ACIS_SAT_STR);
                 m_SATData.Write(Typebytes, 0, Typebytes.Length);
 
                 srcFile.CopyTo(m_SATData);
@@ -996,7 +996,6 @@ namespace InventorToCADLib
                     }
 
                     CSVector3 P1, P2, P3, N1, N2, N3;
-                    int newBaseIndex = mesh.Vertices.Count;
                     for (int vertex = 0; vertex < TriangleCount; vertex++)
                     {
                         // Inventor triangle indices are 1-based and the coordinate and normal
@@ -1105,7 +1104,6 @@ namespace InventorToCADLib
                 }
 
                 CSVector3 P1, P2, P3, N1, N2, N3;
-                int newBaseIndex = mesh.Vertices.Count;
                 for (int vertex = 0; vertex < TriangleCount; vertex++)
                 {
                     // 1-based triangle index into flat xyz triples. For example, index 1 gives

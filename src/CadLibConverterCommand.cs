@@ -137,7 +137,7 @@ namespace InventorToCADLib
         private System.IO.MemoryStream ReadSATData(string fileName)
         {
             System.IO.MemoryStream data = new System.IO.MemoryStream();
-            byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes(LOW_DETAILED_MESH_ACIS_SAT_STR.ToArray());
+            byte[] Typebytes = System.Text.Encoding.Unicode.GetBytes(LOW_DETAILED_MESH_ACIS_SAT_STR);
             data.Write(Typebytes, 0, Typebytes.Length);
             using (System.IO.FileStream srcFile = new System.IO.FileStream(m_inventorApplication.FileOptions.UndoPath + "temp\\" + fileName, System.IO.FileMode.Open))
                 srcFile.CopyTo(data);
