@@ -668,7 +668,7 @@ namespace InventorToCADLib
                     Element.AddParameter("Площадь поверхности, кв.см", "0", "Площадь поверхности, кв.см");
                 }
             }
-            int id = m_publisher.PublishElement(Element, ObjCategory, 1);
+            int id = m_publisher.PublishElement(Element, ObjCategory, idSysStatus);
             return id;
         }
 
